@@ -1,0 +1,110 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using DisplayWrapper;
+using Xunit;
+
+namespace DisplayReceiver.Tests
+{
+    public class DisplayHostServiceTests : IDisposable
+    {
+        private readonly SignalingServer _server = new();
+        private readonly DisplayHostServiceMgr _mgr = new();
+        private readonly Recorder _events = new();
+
+        public DisplayHostServiceTests()
+        {
+            _mgr.SetDisplayHostExePath(Path.Combine(AppContext.BaseDirectory, "DisplayHost.exe"));
+        }
+
+        public void Dispose() => _server.Dispose();
+
+        private IDisplayHostService StartOutOfProcess(out DisplayHostService host)
+        {
+            var service = _mgr.StartDisplayHostService(_events, true, out var key);
+            host = (DisplayHostService)_mgr.GetDisplayHostService(key);
+            Assert.True(service.Configure(new DisplayNative.ConfigureParameter { role = "receiver" }));
+            Assert.True(service.Initialize("H264", "opus", 1, new[] { new DisplayNative.IceServer { url = "stun:localhost" } }));
+            return service;
+        }
+
+        [Fact]
+        public void InProcessServiceConnectsAndReportsMessages()
+        {
+            using var sender = new Sender(_server);
+            var service = _mgr.StartDisplayHostService(_events, false);
+            Assert.True(service.Initialize("H264", "opus", 0, new DisplayNative.IceServer[0]));
+            Assert.True(service.ConnectToSingalingServer(_server.Url, "receiver"));
+            var code = _events.DisplayCode();
+
+            Assert.True(sender.Service.SendData(code, "hello there"));
+            Assert.Equal($"status 0 {sender.Code} hello there", _events.WaitFor($"status 0 {sender.Code}"));
+        }
+
+        [Fact]
+        public void StreamEventsComeOnlyFromAllowedSenders()
+        {
+            using var sender = new Sender(_server);
+            var service = _mgr.StartDisplayHostService(_events, false);
+            service.Initialize("H264", "opus", 0, new DisplayNative.IceServer[0]);
+            service.ConnectToSingalingServer(_server.Url, "receiver");
+            var code = _events.DisplayCode();
+            sender.Service.AddAllowedRemoteId(code);
+
+            Assert.True(sender.Service.PublishStream("ignored"));
+            sender.Service.SendData(code, "sync");
+            _events.WaitFor($"status 0 {sender.Code} sync");
+            service.AddAllowedRemoteId(sender.Code);
+            Assert.True(sender.Service.PublishStream("screen"));
+            Assert.True(sender.Service.UnpublishAllStream());
+
+            _events.WaitFor($"status 3 {sender.Code} screen");
+            Assert.Equal(new[] { $"status 2 {sender.Code} screen", $"status 3 {sender.Code} ignored", $"status 3 {sender.Code} screen" },
+                _events.Lines.ToArray()[2..]);
+        }
+
+        [Fact]
+        public void PublishStreamAsyncReportsSuccessOnlyWhenConnected()
+        {
+            var service = _mgr.StartDisplayHostService(_events, false);
+            service.PublishStreamAsync("before");
+            service.ConnectToSingalingServer(_server.Url, "publisher");
+            service.PublishStreamAsync("after");
+
+            Assert.Equal(new[] { "publish failed before", "published after" }, _events.Lines.ToArray());
+        }
+
+        [Fact]
+        public void ConnectFailsWithoutServer()
+        {
+            var service = _mgr.StartDisplayHostService(_events, false);
+            _server.Stop();
+            Assert.False(service.ConnectToSingalingServer(_server.Url, "receiver"));
+            Assert.False(service.ConnectToSingalingServer("localhost", "receiver"));
+            _server.Start();
+        }
+
+        [Fact]
+        public void OutOfProcessServiceCallsReachTheHostAndItsCallbacksComeBack()
+        {
+            var service = StartOutOfProcess(out var host);
+            using var sender = new Sender(_server);
+
+            Assert.True(service.ConnectToSingalingServer(_server.Url, "receiver"));
+            var code = _events.DisplayCode();
+            sender.Service.SendData(code, "otp");
+            _events.WaitFor($"status 0 {sender.Code} otp");
+
+            _mgr.CloseDisplayHostService(service, true);
+            Assert.True(host.HostProcess.WaitForExit(10000));
+        }
+
+        [Fact]
+        public void KilledHostGivesProcessExit()
+        {
+            StartOutOfProcess(out var host);
+            host.HostProcess.Kill();
+            Assert.Equal($"exit {host.Name}", _events.WaitFor("exit"));
+        }
+    }
+}
