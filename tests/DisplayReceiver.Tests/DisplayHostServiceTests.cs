@@ -19,9 +19,9 @@ namespace DisplayReceiver.Tests
 
         public void Dispose() => _server.Dispose();
 
-        private IDisplayHostService StartOutOfProcess(out DisplayHostService host)
+        private IDisplayHostService StartOutOfProcess(out DisplayHostService host, out string key)
         {
-            var service = _mgr.StartDisplayHostService(_events, true, out var key);
+            var service = _mgr.StartDisplayHostService(_events, true, out key);
             host = (DisplayHostService)_mgr.GetDisplayHostService(key);
             Assert.True(service.Configure(new DisplayNative.ConfigureParameter { role = "receiver" }));
             Assert.True(service.Initialize("H264", "opus", 1, new[] { new DisplayNative.IceServer { url = "stun:localhost" } }));
@@ -87,7 +87,7 @@ namespace DisplayReceiver.Tests
         [Fact]
         public void OutOfProcessServiceCallsReachTheHostAndItsCallbacksComeBack()
         {
-            var service = StartOutOfProcess(out var host);
+            var service = StartOutOfProcess(out var host, out var key);
             using var sender = new Sender(_server);
 
             Assert.True(service.ConnectToSingalingServer(_server.Url, "receiver"));
@@ -95,14 +95,14 @@ namespace DisplayReceiver.Tests
             sender.Service.SendData(code, "otp");
             _events.WaitFor($"status 0 {sender.Code} otp");
 
-            _mgr.CloseDisplayHostService(service, true);
+            _mgr.CloseDisplayHostService(key, true);
             Assert.True(host.HostProcess.WaitForExit(10000));
         }
 
         [Fact]
         public void KilledHostGivesProcessExit()
         {
-            StartOutOfProcess(out var host);
+            StartOutOfProcess(out var host, out _);
             host.HostProcess.Kill();
             Assert.Equal($"exit {host.Name}", _events.WaitFor("exit"));
         }
