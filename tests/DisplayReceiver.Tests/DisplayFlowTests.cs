@@ -62,7 +62,7 @@ namespace DisplayReceiver.Tests
             var code = Start();
             Assert.Matches("^[0-9]{9}$", code);
             Assert.Equal($"code {code} True", _events.WaitFor("code"));
-            using var sender = new Sender(_server);
+            using var sender = new Peer(_server);
 
             sender.Service.SendData(code, "wrong");
             sender.Events.WaitFor($"status 0 {code} rejected");
@@ -86,7 +86,7 @@ namespace DisplayReceiver.Tests
         public void AcceptedSenderWithoutStreamTimesOut()
         {
             var code = Start();
-            using var sender = new Sender(_server);
+            using var sender = new Peer(_server);
             sender.Service.SendData(code, _flow.GetOTP());
             _events.WaitFor("remote id set");
             _events.WaitFor("stream timeout", 20000);

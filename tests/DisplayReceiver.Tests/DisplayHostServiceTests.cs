@@ -31,36 +31,30 @@ namespace DisplayReceiver.Tests
         [Fact]
         public void InProcessServiceConnectsAndReportsMessages()
         {
-            using var sender = new Sender(_server);
-            var service = _mgr.StartDisplayHostService(_events, false);
-            Assert.True(service.Initialize("H264", "opus", 0, new DisplayNative.IceServer[0]));
-            Assert.True(service.ConnectToSingalingServer(_server.Url, "receiver"));
-            var code = _events.DisplayCode();
+            using var sender = new Peer(_server);
+            using var receiver = new Peer(_server);
 
-            Assert.True(sender.Service.SendData(code, "hello there"));
-            Assert.Equal($"status 0 {sender.Code} hello there", _events.WaitFor($"status 0 {sender.Code}"));
+            Assert.True(sender.Service.SendData(receiver.Code, "hello there"));
+            Assert.Equal($"status 0 {sender.Code} hello there", receiver.Events.WaitFor($"status 0 {sender.Code}"));
         }
 
         [Fact]
         public void StreamEventsComeOnlyFromAllowedSenders()
         {
-            using var sender = new Sender(_server);
-            var service = _mgr.StartDisplayHostService(_events, false);
-            service.Initialize("H264", "opus", 0, new DisplayNative.IceServer[0]);
-            service.ConnectToSingalingServer(_server.Url, "receiver");
-            var code = _events.DisplayCode();
-            sender.Service.AddAllowedRemoteId(code);
+            using var sender = new Peer(_server);
+            using var receiver = new Peer(_server);
+            sender.Service.AddAllowedRemoteId(receiver.Code);
 
             Assert.True(sender.Service.PublishStream("ignored"));
-            sender.Service.SendData(code, "sync");
-            _events.WaitFor($"status 0 {sender.Code} sync");
-            service.AddAllowedRemoteId(sender.Code);
+            sender.Service.SendData(receiver.Code, "sync");
+            receiver.Events.WaitFor($"status 0 {sender.Code} sync");
+            receiver.Service.AddAllowedRemoteId(sender.Code);
             Assert.True(sender.Service.PublishStream("screen"));
             Assert.True(sender.Service.UnpublishAllStream());
 
-            _events.WaitFor($"status 3 {sender.Code} screen");
+            receiver.Events.WaitFor($"status 3 {sender.Code} screen");
             Assert.Equal(new[] { $"status 2 {sender.Code} screen", $"status 3 {sender.Code} ignored", $"status 3 {sender.Code} screen" },
-                _events.Lines.ToArray()[2..]);
+                receiver.Events.Lines.ToArray()[2..]);
         }
 
         [Fact]
@@ -88,7 +82,7 @@ namespace DisplayReceiver.Tests
         public void OutOfProcessServiceCallsReachTheHostAndItsCallbacksComeBack()
         {
             var service = StartOutOfProcess(out var host, out var key);
-            using var sender = new Sender(_server);
+            using var sender = new Peer(_server);
 
             Assert.True(service.ConnectToSingalingServer(_server.Url, "receiver"));
             var code = _events.DisplayCode();

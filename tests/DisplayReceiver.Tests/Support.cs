@@ -65,17 +65,17 @@ namespace DisplayReceiver.Tests
         public string DisplayCode(int timeoutMs = 15000) => WaitFor("status 0 server", timeoutMs).Split('"')[3];
     }
 
-    /// <summary>A sender made of the library's own in-process host service.</summary>
-    public sealed class Sender : IDisposable
+    /// <summary>A peer, sender or receiver, made of the library's own in-process host service.</summary>
+    public sealed class Peer : IDisposable
     {
         public readonly Recorder Events = new();
         public readonly IDisplayHostService Service;
         public readonly string Code;
 
-        public Sender(SignalingServer server)
+        public Peer(SignalingServer server)
         {
             Service = new DisplayHostServiceMgr().StartDisplayHostService(Events, false);
-            Service.Initialize("H264", "opus", 0, new DisplayNative.IceServer[0]);
+            Assert.True(Service.Initialize("H264", "opus", 0, new DisplayNative.IceServer[0]));
             Assert.True(Service.ConnectToSingalingServer(server.Url, Guid.NewGuid().ToString()));
             Code = Events.DisplayCode();
         }
