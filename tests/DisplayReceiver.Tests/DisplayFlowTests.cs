@@ -45,8 +45,7 @@ namespace DisplayReceiver.Tests
         {
             _flow.Setup("device-" + Guid.NewGuid(), otpLifetimeMs);
             _flow.Start(IntPtr.Zero, () => Interlocked.Increment(ref _ready));
-            _events.WaitFor("code");
-            Assert.Equal(1, _ready);
+            Assert.True(SpinWait.SpinUntil(() => _ready == 1, 15000));
             return _flow.DisplayCode;
         }
 

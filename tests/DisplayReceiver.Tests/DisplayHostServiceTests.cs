@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net.Sockets;
 using DisplayWrapper;
 using Xunit;
 
@@ -91,6 +92,44 @@ namespace DisplayReceiver.Tests
 
             _mgr.CloseDisplayHostService(key, true);
             Assert.True(host.HostProcess.WaitForExit(10000));
+        }
+
+        [Fact]
+        public void ManagerFindsItsServicesUntilTheyAreClosed()
+        {
+            var first = _mgr.StartDisplayHostService(_events, false, out var firstKey);
+            var second = _mgr.StartDisplayHostService(_events, false, out var secondKey);
+            Assert.Equal(new[] { firstKey, secondKey }, _mgr.GetDisplayHostServiceKeys());
+            Assert.Equal(new[] { first, second }, _mgr.GetDisplayHostServices());
+            Assert.Same(second, _mgr.GetDisplayHostService(secondKey));
+            Assert.True(_mgr.GetDisplayHostServiceKey(first, out var key));
+            Assert.Equal(firstKey, key);
+            Assert.Null(_mgr.GetDisplayHostService("unknown"));
+
+            _mgr.CloseDisplayHostService(firstKey, true);
+            Assert.Equal(new[] { second }, _mgr.GetDisplayHostServices());
+            _mgr.CloseDisplayHostService(second, true);
+            Assert.Empty(_mgr.GetDisplayHostServiceKeys());
+        }
+
+        [Fact]
+        public void SenderExamplePublishesOnceAcceptedAndStopsOnEnter()
+        {
+            using var display = new TcpClient("localhost", _server.Port) { ReceiveTimeout = 15000 };
+            var reader = new StreamReader(display.GetStream());
+            var writer = new StreamWriter(display.GetStream()) { AutoFlush = true };
+            writer.WriteLine("display");
+            var code = reader.ReadLine().Split('"')[3];
+            var info = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "SenderExample"), $"{_server.Url} {code} 123456")
+                { RedirectStandardInput = true, RedirectStandardOutput = true };
+            using var example = Process.Start(info);
+
+            var sender = reader.ReadLine().Split(' ')[1];
+            writer.WriteLine($"{sender} 0 accepted");
+            Assert.Equal($"2 {sender} screen", reader.ReadLine());
+            example.StandardInput.WriteLine();
+            Assert.Equal($"3 {sender} screen", reader.ReadLine());
+            Assert.True(example.WaitForExit(15000));
         }
 
         [Fact]
