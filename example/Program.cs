@@ -1,5 +1,7 @@
-// The library's example: a sender. It reaches a display by its code and password through a
-// DisplayHost subprocess and, once accepted, publishes the stream "screen" until Enter.
+/*
+ * The library's example: a sender. It reaches a display by its code and password through a
+ * DisplayHost subprocess and, once accepted, publishes the stream "screen" until Enter.
+ */
 using System;
 using DisplayWrapper;
 
@@ -46,8 +48,19 @@ namespace SenderExample
             }
         }
 
-        public void OnProcessExit(string name, int exitCode) => Console.WriteLine($"host exited with {exitCode}");
-        public void OnPublishStreamSuccess(string name, string id) => Console.WriteLine($"published {id}");
-        public void OnPublishStreamError(string name, string id, string errorMessage) => Console.WriteLine($"publish {id} failed: {errorMessage}");
+        public void OnProcessExit(string name, int exitCode)
+        {
+            Console.WriteLine($"host exited with {exitCode}");
+        }
+
+        public void OnPublishStreamSuccess(string name, string id)
+        {
+            Console.WriteLine($"published {id}");
+        }
+
+        public void OnPublishStreamError(string name, string id, string errorMessage)
+        {
+            Console.WriteLine($"publish {id} failed: {errorMessage}");
+        }
     }
 }

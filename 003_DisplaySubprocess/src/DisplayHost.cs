@@ -26,16 +26,18 @@ namespace DisplayHost
             service.Startup(false);
             var served = ShutdownWatch.Create(service, shutdown);
 
-            using var host = new HostBuilder()
+            using (var host = new HostBuilder()
                 .ConfigureServices((_, services) => services.AddSingleton(served))
                 .ConfigureIpcHost(builder => builder.AddNamedPipeEndpoint<IDisplayHostService>(name: name))
-                .Build();
-            host.Start();
-
-            while (!shutdown.Wait(1000) && IsRunning(parentPid))
+                .Build())
             {
+                host.Start();
+
+                while (!shutdown.Wait(1000) && IsRunning(parentPid))
+                {
+                }
+                host.StopAsync().GetAwaiter().GetResult();
             }
-            host.StopAsync().GetAwaiter().GetResult();
         }
 
         private static bool IsRunning(int pid)
@@ -91,10 +93,25 @@ namespace DisplayHost
             _client = services.BuildServiceProvider().GetRequiredService<IIpcClientFactory<IDisplayHostCallback>>().CreateClient(pipeName);
         }
 
-        public void OnProcessExit(string name, int exitCode) => Forward(x => x.OnProcessExit(name, exitCode));
-        public void OnDisplayStatus(string name, int type, string id, string data) => Forward(x => x.OnDisplayStatus(name, type, id, data));
-        public void OnPublishStreamSuccess(string name, string id) => Forward(x => x.OnPublishStreamSuccess(name, id));
-        public void OnPublishStreamError(string name, string id, string errorMessage) => Forward(x => x.OnPublishStreamError(name, id, errorMessage));
+        public void OnProcessExit(string name, int exitCode)
+        {
+            Forward(x => x.OnProcessExit(name, exitCode));
+        }
+
+        public void OnDisplayStatus(string name, int type, string id, string data)
+        {
+            Forward(x => x.OnDisplayStatus(name, type, id, data));
+        }
+
+        public void OnPublishStreamSuccess(string name, string id)
+        {
+            Forward(x => x.OnPublishStreamSuccess(name, id));
+        }
+
+        public void OnPublishStreamError(string name, string id, string errorMessage)
+        {
+            Forward(x => x.OnPublishStreamError(name, id, errorMessage));
+        }
 
         private void Forward(Expression<Action<IDisplayHostCallback>> call)
         {

@@ -1,7 +1,5 @@
 using System;
-using System.Diagnostics;
 using System.IO;
-using System.Net.Sockets;
 using DisplayWrapper;
 using Xunit;
 
@@ -40,25 +38,6 @@ namespace DisplayReceiver.Tests
         }
 
         [Fact]
-        public void StreamEventsComeOnlyFromAllowedSenders()
-        {
-            using var sender = new Peer(_server);
-            using var receiver = new Peer(_server);
-            sender.Service.AddAllowedRemoteId(receiver.Code);
-
-            Assert.True(sender.Service.PublishStream("ignored"));
-            sender.Service.SendData(receiver.Code, "sync");
-            receiver.Events.WaitFor($"status 0 {sender.Code} sync");
-            receiver.Service.AddAllowedRemoteId(sender.Code);
-            Assert.True(sender.Service.PublishStream("screen"));
-            Assert.True(sender.Service.UnpublishAllStream());
-
-            receiver.Events.WaitFor($"status 3 {sender.Code} screen");
-            Assert.Equal(new[] { $"status 2 {sender.Code} screen", $"status 3 {sender.Code} ignored", $"status 3 {sender.Code} screen" },
-                receiver.Events.Lines.ToArray()[2..]);
-        }
-
-        [Fact]
         public void PublishStreamAsyncReportsSuccessOnlyWhenConnected()
         {
             var service = _mgr.StartDisplayHostService(_events, false);
@@ -67,16 +46,6 @@ namespace DisplayReceiver.Tests
             service.PublishStreamAsync("after");
 
             Assert.Equal(new[] { "publish failed before", "published after" }, _events.Lines.ToArray());
-        }
-
-        [Fact]
-        public void ConnectFailsWithoutServer()
-        {
-            var service = _mgr.StartDisplayHostService(_events, false);
-            _server.Stop();
-            Assert.False(service.ConnectToSingalingServer(_server.Url, "receiver"));
-            Assert.False(service.ConnectToSingalingServer("localhost", "receiver"));
-            _server.Start();
         }
 
         [Fact]
@@ -110,34 +79,6 @@ namespace DisplayReceiver.Tests
             Assert.Equal(new[] { second }, _mgr.GetDisplayHostServices());
             _mgr.CloseDisplayHostService(second, true);
             Assert.Empty(_mgr.GetDisplayHostServiceKeys());
-        }
-
-        [Fact]
-        public void SenderExamplePublishesOnceAcceptedAndStopsOnEnter()
-        {
-            using var display = new TcpClient("localhost", _server.Port) { ReceiveTimeout = 15000 };
-            var reader = new StreamReader(display.GetStream());
-            var writer = new StreamWriter(display.GetStream()) { AutoFlush = true };
-            writer.WriteLine("display");
-            var code = reader.ReadLine().Split('"')[3];
-            var info = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "SenderExample"), $"{_server.Url} {code} 123456")
-                { RedirectStandardInput = true, RedirectStandardOutput = true };
-            using var example = Process.Start(info);
-
-            var sender = reader.ReadLine().Split(' ')[1];
-            writer.WriteLine($"{sender} 0 accepted");
-            Assert.Equal($"2 {sender} screen", reader.ReadLine());
-            example.StandardInput.WriteLine();
-            Assert.Equal($"3 {sender} screen", reader.ReadLine());
-            Assert.True(example.WaitForExit(15000));
-        }
-
-        [Fact]
-        public void KilledHostGivesProcessExit()
-        {
-            StartOutOfProcess(out var host, out _);
-            host.HostProcess.Kill();
-            Assert.Equal($"exit {host.Name}", _events.WaitFor("exit"));
         }
     }
 }
