@@ -478,15 +478,14 @@ EXPORT int Spout_ReceiveTexture(spout_receiver *r, void **texture)
 EXPORT int Spout_IsUpdated(spout_receiver *r)
 {
     int w, h;
-    long size = 0;
+    long size;
     FILE *f = open_frame(r, &w, &h, &size);
-    if (f) fclose(f);
-    int updated = f && size != r->last_size;
-    if (f) {
-        r->last_size = size;
-        r->width = w;
-        r->height = h;
-    }
+    if (!f) return 0;
+    fclose(f);
+    int updated = size != r->last_size;
+    r->last_size = size;
+    r->width = w;
+    r->height = h;
     return updated;
 }
 
@@ -497,8 +496,9 @@ EXPORT int Spout_IsConnected(spout_receiver *r)
     int w, h;
     long size;
     FILE *f = open_frame(r, &w, &h, &size);
-    if (f) fclose(f);
-    return f != NULL;
+    if (!f) return 0;
+    fclose(f);
+    return 1;
 }
 
 EXPORT const char *Spout_GetSenderName(spout_receiver *r) { return r->name; }
