@@ -41,7 +41,7 @@ namespace SenderExample
         public void OnDisplayStatus(string name, int type, string id, string data)
         {
             Console.WriteLine($"status {type} {id} {data}");
-            if (type == 0 && id == _displayCode && data == "accepted")
+            if (type == DisplayNative.DISPLAY_STATUS_CALLBACK_TYPE_MESSAGE_RECEIVED && id == _displayCode && data == "accepted")
             {
                 _service.AddAllowedRemoteId(id);
                 _service.PublishStream("screen");
