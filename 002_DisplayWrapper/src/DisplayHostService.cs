@@ -70,6 +70,13 @@ namespace DisplayWrapper
             _callbackAdapter.Start();
         }
 
+        private void StopCallbackAdapter()
+        {
+            _callbackAdapter?.StopAsync().GetAwaiter().GetResult();
+            _callbackAdapter?.Dispose();
+            _callbackAdapter = null;
+        }
+
         private bool LaunchDisplayHost()
         {
             if (_showConsole)
@@ -126,6 +133,7 @@ namespace DisplayWrapper
             if (HostProcess == null || !HostProcess.WaitForExit(10)) return;
             StopMonitorTimer();
             _callback?.OnProcessExit(Name, HostProcess.ExitCode);
+            HostProcess.Dispose();
             HostProcess = null;
         }
 
@@ -139,8 +147,17 @@ namespace DisplayWrapper
             if (OutOfProcessMode)
             {
                 StartCallbackAdapter();
-                if (false == LaunchDisplayHost()) return false;
-                if (false == InitHostClient()) return false;
+                if (false == LaunchDisplayHost())
+                {
+                    StopCallbackAdapter();
+                    return false;
+                }
+                if (false == InitHostClient())
+                {
+                    HostProcess?.Kill();
+                    StopCallbackAdapter();
+                    return false;
+                }
                 StartMonitorTimer();
             }
             else
@@ -157,7 +174,8 @@ namespace DisplayWrapper
             if (OutOfProcessMode)
             {
                 StopMonitorTimer();
-                _client.InvokeAsync(x => x.Shutdown()).GetAwaiter().GetResult();
+                _client?.InvokeAsync(x => x.Shutdown()).GetAwaiter().GetResult();
+                StopCallbackAdapter();
             }
             _isStarted = false;
         }

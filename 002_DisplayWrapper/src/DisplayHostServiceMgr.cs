@@ -69,7 +69,7 @@ namespace DisplayWrapper
         {
             try
             {
-                key = _hostServiceDict.FirstOrDefault(x => x.Value == host).Key;
+                key = _hostServiceDict.First(x => x.Value == host).Key;
             }
             catch (Exception)
             {

@@ -47,16 +47,13 @@ namespace DisplayWrapper
             if (receiver_ == IntPtr.Zero)
                 return size;
             size = Width * Height * 3;
-            if (size == 0)
+            if (DisplayNative.Spout_ReceiveImage(receiver_, IntPtr.Zero, 0, 0, true, false))
             {
-                if (DisplayNative.Spout_ReceiveImage(receiver_, IntPtr.Zero, 0, 0, true, false))
+                if (DisplayNative.Spout_IsUpdated(receiver_))
                 {
-                    if (DisplayNative.Spout_IsUpdated(receiver_))
-                    {
-                        this.Width = DisplayNative.Spout_GetSenderWidth(receiver_);
-                        this.Height = DisplayNative.Spout_GetSenderHeight(receiver_);
-                        size = Width * Height * 3;
-                    }
+                    this.Width = DisplayNative.Spout_GetSenderWidth(receiver_);
+                    this.Height = DisplayNative.Spout_GetSenderHeight(receiver_);
+                    size = Width * Height * 3;
                 }
             }
 

@@ -77,6 +77,7 @@ namespace DisplayReceiver.Tests
 
             _mgr.CloseDisplayHostService(firstKey, true);
             Assert.Equal(new[] { second }, _mgr.GetDisplayHostServices());
+            Assert.False(_mgr.GetDisplayHostServiceKey(first, out key));
             _mgr.CloseDisplayHostService(second, true);
             Assert.Empty(_mgr.GetDisplayHostServiceKeys());
         }

@@ -29,6 +29,10 @@ namespace DisplayReceiver.Tests
                 var received = new byte[18];
                 Marshal.Copy(buffer, received, 0, 18);
                 Assert.Equal(pixels, received);
+
+                File.WriteAllBytes(path, Encoding.ASCII.GetBytes("P6\n1 2\n255\n").Concat(pixels.Take(6)).ToArray());
+                Assert.Equal(6, image.GetImageSize());
+                Assert.True(image.ReceiveImage(buffer, 6));
             }
             finally
             {

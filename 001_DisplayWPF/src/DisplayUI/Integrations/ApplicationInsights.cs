@@ -122,20 +122,16 @@ namespace DisplayUI.Integrations
             if (string.IsNullOrEmpty(p_sGAEvent))
                 return null;
 
-            // For the example above, "ea=" is found at 24 and "el=" at 48, so the event starts at
-            // 27 and runs 48 - 24 - 4 = 20 characters, giving "Ack.ItemGroup.Failed" without the
-            // "&" before "el=".
-            int n1 = p_sGAEvent.IndexOf("ea=");
-            int n2 = p_sGAEvent.IndexOf("el=");
+            // Keys are found only at the start or after an "&" (so "label=" is not "el="): with "&"
+            // put in front, the index of "&ea=" is the index of "ea=" in p_sGAEvent.
+            int n1 = ("&" + p_sGAEvent).IndexOf("&ea=");
+            int n2 = ("&" + p_sGAEvent).IndexOf("&el=");
             // Without "ea=" there is no event name, so null is returned and TrackEvent ignores it.
             if (n1 == -1)
                 return null;
 
-            string sEvent = "";
-            if (n2 == -1)
-                sEvent = p_sGAEvent.Substring(n1+3);
-            else
-                sEvent = p_sGAEvent.Substring(n1 + 3, n2 - n1 - 4); // trim the last "&" from "ea".
+            // Each value runs to the next "&", whichever order the keys come in.
+            string sEvent = p_sGAEvent.Substring(n1 + 3).Split('&')[0];
 
             EventStruct pResult = new EventStruct();
             // Only "%20" is decoded; any other percent escape stays as written.
@@ -144,8 +140,8 @@ namespace DisplayUI.Integrations
             {
                 // label save to Properties.
                 pResult.m_pProperties = new Dictionary<string, string>();
-                // The label is everything after "el=", here "Item Ack failed.".
-                pResult.m_pProperties.Add("Label", p_sGAEvent.Substring(n2 + 3).Replace("%20", " "));
+                // The label is the value of "el=", here "Item Ack failed.".
+                pResult.m_pProperties.Add("Label", p_sGAEvent.Substring(n2 + 3).Split('&')[0].Replace("%20", " "));
             }
 
             return pResult;
