@@ -491,15 +491,8 @@ EXPORT int Spout_IsUpdated(spout_receiver *r)
 
 EXPORT void Spout_HoldFps(spout_receiver *r, int fps) { r->fps = fps; }
 
-EXPORT int Spout_IsConnected(spout_receiver *r)
-{
-    int w, h;
-    long size;
-    FILE *f = open_frame(r, &w, &h, &size);
-    if (!f) return 0;
-    fclose(f);
-    return 1;
-}
+/* Connected while the frame can be read: what a receive without pixels answers. */
+EXPORT int Spout_IsConnected(spout_receiver *r) { return Spout_ReceiveImage(r, NULL, 0, 0, 0, 0); }
 
 EXPORT const char *Spout_GetSenderName(spout_receiver *r) { return r->name; }
 EXPORT int Spout_GetSenderWidth(spout_receiver *r) { return r->width; }
