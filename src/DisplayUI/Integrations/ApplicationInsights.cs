@@ -124,24 +124,24 @@ namespace DisplayUI.Integrations
 
             // Keys are found only at the start or after an "&" (so "label=" is not "el="): with "&"
             // put in front, the index of "&ea=" is the index of "ea=" in p_sGAEvent.
-            int n1 = ("&" + p_sGAEvent).IndexOf("&ea=");
-            int n2 = ("&" + p_sGAEvent).IndexOf("&el=");
+            int nEventIndex = ("&" + p_sGAEvent).IndexOf("&ea=");
+            int nLabelIndex = ("&" + p_sGAEvent).IndexOf("&el=");
             // Without "ea=" there is no event name, so null is returned and TrackEvent ignores it.
-            if (n1 == -1)
+            if (nEventIndex == -1)
                 return null;
 
             // Each value runs to the next "&", whichever order the keys come in.
-            string sEvent = p_sGAEvent.Substring(n1 + 3).Split('&')[0];
+            string sEvent = p_sGAEvent.Substring(nEventIndex + 3).Split('&')[0];
 
             EventStruct pResult = new EventStruct();
             // Only "%20" is decoded; any other percent escape stays as written.
             pResult.m_sEvent = sEvent.Replace("%20", " ");
-            if (n2 > -1)
+            if (nLabelIndex > -1)
             {
                 // label save to Properties.
                 pResult.m_pProperties = new Dictionary<string, string>();
                 // The label is the value of "el=", here "Item Ack failed.".
-                pResult.m_pProperties.Add("Label", p_sGAEvent.Substring(n2 + 3).Split('&')[0].Replace("%20", " "));
+                pResult.m_pProperties.Add("Label", p_sGAEvent.Substring(nLabelIndex + 3).Split('&')[0].Replace("%20", " "));
             }
 
             return pResult;
@@ -149,8 +149,7 @@ namespace DisplayUI.Integrations
 
         public static void AddEvent(string p_sEvent)
         {
-            var p_pTrackStruct = new EventStruct() { m_sEvent = p_sEvent };
-            TrackEvent(p_pTrackStruct);
+            TrackEvent(new EventStruct() { m_sEvent = p_sEvent });
         }
 
         public static void TrackEvent(EventStruct p_pStruct)
