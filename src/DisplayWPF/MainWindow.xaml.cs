@@ -36,8 +36,8 @@ namespace DisplayWPF
         /// unchanged factor is not reapplied.
         /// </summary>
         double m_dScale = 1;
-        private const double DESIGN_WIDTH = 1920.0;
-        private const double DESIGN_HEIGHT = 1080.0;
+        internal const double DESIGN_WIDTH = 1920.0;
+        internal const double DESIGN_HEIGHT = 1080.0;
 
         private DeviceInfo m_DeviceInfo;
         private DisplayFlow m_DisplayAuthFlow;
@@ -532,7 +532,7 @@ namespace DisplayWPF
             ArcSegment arcSegment = new ArcSegment();
             // Sweeps of 180 degrees or more need the large-arc flag, otherwise WPF would draw the
             // short way between the two points.
-            arcSegment.IsLargeArc = (p_dAngle >= 180 ? true : false);
+            arcSegment.IsLargeArc = p_dAngle >= 180;
             arcSegment.Size = new Size(r, r);
             arcSegment.Point = new Point(x, y);
             arcSegment.SweepDirection = SweepDirection.Clockwise;

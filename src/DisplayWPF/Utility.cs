@@ -58,24 +58,24 @@ namespace DisplayWPF
             // Bounds are in pixels; dividing by the DPI factor gives device-independent units, and
             // dividing again by the 1920 x 1080 design size gives the ratio. A 3840 x 2160 monitor
             // at 200% gives 1920 / 1920 = 1.
-            var _scaleWidth = pCurrentScreen.Bounds.Width / m.M11 / 1920;
-            var _scaleHeight = pCurrentScreen.Bounds.Height / m.M22 / 1080;
+            var scaleWidth = pCurrentScreen.Bounds.Width / m.M11 / MainWindow.DESIGN_WIDTH;
+            var scaleHeight = pCurrentScreen.Bounds.Height / m.M22 / MainWindow.DESIGN_HEIGHT;
 
             // The smaller ratio keeps the whole layout on screen: a 1920 x 1200 monitor at 100%
             // gives min(1, 1.11) = 1.
-            return Math.Min(_scaleWidth, _scaleHeight);
+            return Math.Min(scaleWidth, scaleHeight);
         }
 
         public static Rect GetScreenRectByWindow(Window p_win, bool p_bBaseOnDPI = true)
         {
             // A null window yields the 1920 x 1080 design area at the origin.
             if (p_win == null)
-                return new Rect(0, 0, 1920, 1080);
+                return new Rect(0, 0, MainWindow.DESIGN_WIDTH, MainWindow.DESIGN_HEIGHT);
 
-            Screen p_pCurrentScreen = Screen.FromHandle(new WindowInteropHelper(p_win).Handle);
+            Screen pCurrentScreen = Screen.FromHandle(new WindowInteropHelper(p_win).Handle);
             if (p_bBaseOnDPI)
             {
-                Screen p_pPrimaryScreen = Screen.PrimaryScreen;
+                Screen pPrimaryScreen = Screen.PrimaryScreen;
                 Rect pScreenRect = new Rect();
                 double fDpiX = 1;
                 double fDpiY = 1;
@@ -84,29 +84,29 @@ namespace DisplayWPF
                     fDpiX = Utility.GetDpiSetting(p_win);
                     fDpiY = fDpiX;
 
-                    if (p_pCurrentScreen.Equals(p_pPrimaryScreen))
+                    if (pCurrentScreen.Equals(pPrimaryScreen))
                         pScreenRect.X = pScreenRect.Y = 0;
                     else
                     {
                         // A secondary monitor keeps its offset, scaled and truncated: one at left
                         // 1920 at 125% starts at 1536.
-                        pScreenRect.X = (int)(p_pCurrentScreen.Bounds.Left / fDpiX);
-                        pScreenRect.Y = (int)(p_pCurrentScreen.Bounds.Top / fDpiY);
+                        pScreenRect.X = (int)(pCurrentScreen.Bounds.Left / fDpiX);
+                        pScreenRect.Y = (int)(pCurrentScreen.Bounds.Top / fDpiY);
                     }
 
-                    pScreenRect.Width = (int)(p_pCurrentScreen.Bounds.Width / fDpiX);
-                    pScreenRect.Height = (int)(p_pCurrentScreen.Bounds.Height / fDpiY);
+                    pScreenRect.Width = (int)(pCurrentScreen.Bounds.Width / fDpiX);
+                    pScreenRect.Height = (int)(pCurrentScreen.Bounds.Height / fDpiY);
                 }
                 return pScreenRect;
             }
-            return new Rect(p_pCurrentScreen.Bounds.Left, p_pCurrentScreen.Bounds.Top,
-                p_pCurrentScreen.Bounds.Width, (double)p_pCurrentScreen.Bounds.Height);
+            return new Rect(pCurrentScreen.Bounds.Left, pCurrentScreen.Bounds.Top,
+                pCurrentScreen.Bounds.Width, pCurrentScreen.Bounds.Height);
         }
 
-        static public double GetDpiSetting(Visual vsul)
+        static public double GetDpiSetting(Visual visual)
         {
             Matrix m;
-            PresentationSource source = PresentationSource.FromVisual(vsul);
+            PresentationSource source = PresentationSource.FromVisual(visual);
 
             if (source != null)
             {
