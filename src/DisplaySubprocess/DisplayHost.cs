@@ -64,7 +64,7 @@ namespace DisplayHost
         public static IDisplayHostService Create(IDisplayHostService service, ManualResetEventSlim shutdown)
         {
             var proxy = DispatchProxy.Create<IDisplayHostService, ShutdownWatch>();
-            var watch = (ShutdownWatch)(object)proxy;
+            var watch = (ShutdownWatch)proxy;
             watch._service = service;
             watch._shutdown = shutdown;
             return proxy;
